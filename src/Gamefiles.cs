@@ -56,14 +56,14 @@ namespace NortaTor.Launcher
     {
         /// <summary>
         /// Rejects blank or rooted paths, then requires the full path to start with root plus a
-        /// trailing backslash, so "..\x" under C:\G becomes C:\x and fails, and a sibling folder
-        /// C:\G2 cannot match C:\G.
+        /// trailing directory separator, so "..\x" under C:\G becomes C:\x and fails, and a sibling
+        /// folder C:\G2 cannot match C:\G.
         /// </summary>
         public static string Resolve(string root, string relative)
         {
             if(string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative)) throw new InvalidDataException("Недопустимый путь в списке файлов.");
             string path=Path.GetFullPath(Path.Combine(root,relative));
-            if(!path.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Путь выходит за пределы папки игры.");
+            if(!path.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Путь выходит за пределы папки игры.");
             return path;
         }
         /// <summary>

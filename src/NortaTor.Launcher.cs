@@ -1734,10 +1734,10 @@ namespace NortaTor.Launcher
             onlineBusy = true;
             try
             {
-                OnlineStats stats = await System.Threading.Tasks.Task.Run(delegate
+                NortaTor.Launcher.OnlineStats stats = await System.Threading.Tasks.Task.Run(delegate
                 {
                     using (var web = new WebClient { Encoding = Encoding.UTF8 })
-                        return new JavaScriptSerializer().Deserialize<OnlineStats>(web.DownloadString(StatsUrl));
+                        return new JavaScriptSerializer().Deserialize<NortaTor.Launcher.OnlineStats>(web.DownloadString(StatsUrl));
                 });
                 Find<Ellipse>("OnlineDot").Fill = green;
                 Find<TextBlock>("OnlineText").Text = Players(stats.online) + " онлайн";
