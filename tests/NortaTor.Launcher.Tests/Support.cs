@@ -49,7 +49,7 @@ namespace NortaTor.Launcher.Tests
             };
         }
 
-        /// <summary>Entries for the files; those of at least two blocks of chunk bytes get block hashes.</summary>
+        /// <summary>Entries for the files; those longer than one block of chunk bytes get block hashes.</summary>
         public static FileEntry[] Entries(IDictionary<string, byte[]> files, int chunk = MiB)
         {
             return files.Select(pair =>
