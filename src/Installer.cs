@@ -49,8 +49,10 @@ namespace NortaTor.Launcher
         public static string Target(string chosen)
         {
             // TrimEnd keeps GetFileName from returning empty for a trailing backslash: "D:\Games\"
-            // becomes "D:\Games\NortaTor", while "D:\Games\nortator" is kept as is.
-            var full = Path.GetFullPath(chosen).TrimEnd('\\');
+            // becomes "D:\Games\NortaTor", while "D:\Games\nortator" is kept as is. A drive root
+            // keeps its backslash, so "D:\" becomes "D:\NortaTor" and not the drive-relative "D:NortaTor".
+            var full = Path.GetFullPath(chosen);
+            if (full != Path.GetPathRoot(full)) full = full.TrimEnd('\\');
             if (!string.Equals(Path.GetFileName(full), "NortaTor", StringComparison.OrdinalIgnoreCase))
                 return Path.Combine(full, "NortaTor");
             return full;
@@ -169,7 +171,7 @@ namespace NortaTor.Launcher
             foreach (var shortcut in new[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "NortaTor.lnk"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "NortaTor.lnk") })
-                try { if (File.Exists(shortcut)) File.Delete(shortcut); } catch (IOException) { }
+                try { if (File.Exists(shortcut)) File.Delete(shortcut); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); } catch (Exception) { }
             // The last name matches InstallTransaction.DirectoryName.
             foreach (var directory in new[] { "Game", "Update", "Assets", ".nortator-update-v1" })

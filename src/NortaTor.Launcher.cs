@@ -906,16 +906,17 @@ namespace NortaTor.Launcher
         }
 
         /// <summary>
-        /// Refuses while updating, without server info, while the game runs, or when the launcher
-        /// folder is not writable. The updater runs on a worker with snapshots of latest, manifest,
-        /// the repair set and the token, while progressTimer polls its counters. Cancellation
-        /// becomes a pause whose resume button reuses the same repair set, and other errors go to
-        /// UpdateFailed. The finally block always clears the flag, hides the bar and disposes the
-        /// token source.
+        /// Refuses while updating, without server info, during file verification, while the game
+        /// runs, or when the launcher folder is not writable. The updater runs on a worker with
+        /// snapshots of latest, manifest, the repair set and the token, while progressTimer polls
+        /// its counters. Cancellation becomes a pause whose resume button reuses the same repair
+        /// set, and other errors go to UpdateFailed. The finally block always clears the flag,
+        /// hides the bar and disposes the token source.
         /// </summary>
         async Task StartUpdate(System.Collections.Generic.ICollection<string> repair)
         {
             if (updating || latest == null) return;
+            if (verifying) { Notice("Дождись окончания проверки файлов."); return; }
             if (RunningGame() != null) { Notice("Закрой игру, чтобы скачать обновление."); return; }
             string problem = WriteProblem();
             if (problem != null)
