@@ -251,15 +251,15 @@ namespace NortaTor.Launcher {
             Total = todo.Sum(f => f.size);
             FilesTotal = todo.Count;
 
-            var check = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root)));
-            long available = check.AvailableFreeSpace;
+            var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root)));
+            long available = drive.AvailableFreeSpace;
             // Estimates the missing bytes per file: if a finished staged file or its .part exists,
             // its length is subtracted, plus a 256 MiB margin for the whole run. Example: a 1000
             // MB file with 600 MB in its .part needs 400 MB; a finished staged file of full size
             // needs 0.
-            long needed = todo.Sum(f => { string part = GameFiles.Resolve(Staging, f.path);
-                        string w = File.Exists(part) ? part : part + ".part";
-                        return File.Exists(w) ? Math.Max(0L, f.size - new FileInfo(w).Length) : f.size; })
+            long needed = todo.Sum(f => { string staged = GameFiles.Resolve(Staging, f.path);
+                        string existing = File.Exists(staged) ? staged : staged + ".part";
+                        return File.Exists(existing) ? Math.Max(0L, f.size - new FileInfo(existing).Length) : f.size; })
                        + 256L * 1024 * 1024;
             // Skipped when nothing is queued, so a full disk does not fail a run with nothing to
             // download.
@@ -352,7 +352,7 @@ namespace NortaTor.Launcher {
                               string.Join("/", f.path.Split('/').Select(Uri.EscapeDataString)));
             // Block copying needs chunk hashes and an existing old file. Parallelizable is tried
             // first and also works without an old file.
-            bool per = f.chunks != null && f.chunk > 0 && File.Exists(old);
+            bool perBlock = f.chunks != null && f.chunk > 0 && File.Exists(old);
             // Retry only failures that another download attempt can plausibly fix.
             for (int attempt = 1; ; attempt++) {
                 // Holds what this attempt added to Done, so a failure can take exactly that amount
@@ -361,7 +361,7 @@ namespace NortaTor.Launcher {
                 Current = f.path;
                 try {
                     if (Parallelizable(f)) FetchBlocksParallel(f, url, File.Exists(old) ? old : null, part, token, ref counted);
-                    else if (per) FetchBlocks(f, url, old, part, token, ref counted);
+                    else if (perBlock) FetchBlocks(f, url, old, part, token, ref counted);
                     else FetchWhole(url, part, f.size, f.sha256, token, ref counted);
                     // File.Move fails if the target exists; done was either absent or deleted
                     // above.
@@ -474,16 +474,16 @@ namespace NortaTor.Launcher {
                         long pos = (long)i * f.chunk;
                         int length = (int)Math.Min((long)f.chunk, f.size - pos);
 
-                        bool have2 = false;
+                        bool copied = false;
                         // The old file is read at the same offset, so only chunks that stayed in
                         // place can be reused; changed or moved chunks are downloaded.
                         if (src.Length >= pos + length) {                       // unchanged chunk: local copy
                             src.Position = pos;
                             ReadExactly(src, buffer, length);
-                            have2 = string.Equals(BlockHash(buffer, length), f.chunks[i],
+                            copied = string.Equals(BlockHash(buffer, length), f.chunks[i],
                                                   StringComparison.OrdinalIgnoreCase);
                         }
-                        if (!have2) {
+                        if (!copied) {
                             FetchRange(url, pos, length, buffer, token);
                             if (!string.Equals(BlockHash(buffer, length), f.chunks[i], StringComparison.OrdinalIgnoreCase))
                                 throw new InvalidDataException("Контрольная сумма блока не совпала.");

@@ -1719,9 +1719,9 @@ namespace NortaTor.Launcher
         /// </summary>
         static string Players(int n)
         {
-            int last = n % 10, head = n % 100;
-            return n + " " + ((last == 1 && head != 11) ? "игрок"
-                : (last >= 2 && last <= 4 && (head < 12 || head > 14)) ? "игрока" : "игроков");
+            int last = n % 10, lastTwo = n % 100;
+            return n + " " + ((last == 1 && lastTwo != 11) ? "игрок"
+                : (last >= 2 && last <= 4 && (lastTwo < 12 || lastTwo > 14)) ? "игрока" : "игроков");
         }
 
         /// <summary>
@@ -2320,9 +2320,9 @@ namespace NortaTor.Launcher
                 Duration = Ms(duration), BeginTime = TimeSpan.FromMilliseconds(delay),
                 FillBehavior = FillBehavior.Stop
             };
-            const double dip = .075;
+            const double overshoot = .075;
             anim.KeyFrames.Add(new LinearDoubleKeyFrame(from, KeyTime.FromPercent(0)));
-            anim.KeyFrames.Add(new EasingDoubleKeyFrame(to + (to - from) * dip, KeyTime.FromPercent(.63), new CubicEase { EasingMode = EasingMode.EaseOut }));
+            anim.KeyFrames.Add(new EasingDoubleKeyFrame(to + (to - from) * overshoot, KeyTime.FromPercent(.63), new CubicEase { EasingMode = EasingMode.EaseOut }));
             anim.KeyFrames.Add(new EasingDoubleKeyFrame(to, KeyTime.FromPercent(1), new SineEase { EasingMode = EasingMode.EaseInOut }));
             target.BeginAnimation(prop, anim);
         }
@@ -2578,11 +2578,11 @@ namespace NortaTor.Launcher
         {
             var source = Find<Image>("HeroImage").Source as BitmapSource;
             if (source == null) return;
-            var invariant = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
-            sceneWidth = invariant.PixelWidth;
-            sceneHeight = invariant.PixelHeight;
+            var converted = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
+            sceneWidth = converted.PixelWidth;
+            sceneHeight = converted.PixelHeight;
             scenePixels = new byte[sceneWidth * sceneHeight * 4];
-            invariant.CopyPixels(scenePixels, sceneWidth * 4, 0);
+            converted.CopyPixels(scenePixels, sceneWidth * 4, 0);
 
             lensTimer = new DispatcherTimer(DispatcherPriority.Background, window.Dispatcher)
             {
