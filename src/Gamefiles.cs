@@ -134,10 +134,10 @@ namespace NortaTor.Launcher
                 var e=item.Item1;
                 try
                 {
-                    long offset=item.Item3<0?0:(long)item.Item3*(long)e.chunk;
+                    long offset=item.Item3<0?0:(long)item.Item3*e.chunk;
                     // For size 2,500,000, chunk 1,048,576 and index 2: offset 2,097,152 and
                     // expected 402,848.
-                    long expected=item.Item3<0?e.size:Math.Min((long)e.chunk,e.size-offset);
+                    long expected=item.Item3<0?e.size:Math.Min(e.chunk,e.size-offset);
                     using(var stream=new FileStream(item.Item2,FileMode.Open,FileAccess.Read,FileShare.Read,65536,FileOptions.SequentialScan))
                     using(var hash=SHA256.Create())
                     {
@@ -145,7 +145,7 @@ namespace NortaTor.Launcher
                         while(seen<expected)
                         {
                             token.ThrowIfCancellationRequested();
-                            int read=stream.Read(buffer,0,(int)Math.Min((long)buffer.Length,expected-seen));
+                            int read=stream.Read(buffer,0,(int)Math.Min(buffer.Length,expected-seen));
                             // A file that gets shorter during the read leaves seen below expected,
                             // which is then reported as a checksum mismatch.
                             if(read<=0)break;

@@ -314,7 +314,7 @@ namespace NortaTor.Launcher {
         /// </summary>
         public static bool GameRunning(string root) {
             string target = Path.Combine(root, "Game", "NortaTor.exe");
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName("NortaTor")) {
+            foreach (var p in Process.GetProcessesByName("NortaTor")) {
                 try { if (string.Equals(p.MainModule.FileName, target, StringComparison.OrdinalIgnoreCase)) return true; }
                 catch { /* insufficient rights or the process has already exited */ }
                 finally { p.Dispose(); }
@@ -472,7 +472,7 @@ namespace NortaTor.Launcher {
                     for (int i = (int)(have / f.chunk); i < f.chunks.Length; i++) {
                         token.ThrowIfCancellationRequested();
                         long pos = (long)i * f.chunk;
-                        int length = (int)Math.Min((long)f.chunk, f.size - pos);
+                        int length = (int)Math.Min(f.chunk, f.size - pos);
 
                         bool copied = false;
                         // The old file is read at the same offset, so only chunks that stayed in
@@ -564,7 +564,7 @@ namespace NortaTor.Launcher {
                         (i, state, w) => {
                             token.ThrowIfCancellationRequested();
                             long pos = (long)i * f.chunk;
-                            int length = (int)Math.Min((long)f.chunk, f.size - pos);
+                            int length = (int)Math.Min(f.chunk, f.size - pos);
                             bool have = false;
                             bool downloaded = false;
                             // Per block: keep what the .part already holds, else copy from the old

@@ -247,8 +247,7 @@ namespace NortaTor.Launcher
             // The font is resolved relative to assetRoot; the part after # names the family inside
             // the Assets folder.
             display = new FontFamily(new Uri(assetRoot), "./Assets/#Bebas Neue");
-            foreach (var name in new[] { "PageTitle" })
-                Find<TextBlock>(name).FontFamily = display;
+            Find<TextBlock>("PageTitle").FontFamily = display;
             Find<Button>("PlayButton").FontFamily = display;
             // HeroImage must be set before InitGlass, which copies its pixels as the backdrop for
             // every frosted panel.
@@ -413,7 +412,7 @@ namespace NortaTor.Launcher
         /// Relative paths reported bad by the last verification; StartUpdate receives them as the
         /// repair set.
         /// </summary>
-        System.Collections.Generic.List<string> repairPaths;
+        List<string> repairPaths;
         /// <summary>
         /// lastNetwork, lastTick and speed hold the smoothed download rate that ShowProgress
         /// computes; StartUpdate resets all three.
@@ -481,13 +480,13 @@ namespace NortaTor.Launcher
         {
             var old = LauncherExe + ".old";
             if (!File.Exists(old)) return;
-            System.Threading.Tasks.Task.Run(async delegate
+            Task.Run(async delegate
             {
                 for (int i = 0; i < 10; i++)
                 {
                     try { File.Delete(old); break; }
                     catch (Exception) { }
-                    await System.Threading.Tasks.Task.Delay(1500);
+                    await Task.Delay(1500);
                 }
             });
         }
@@ -704,7 +703,7 @@ namespace NortaTor.Launcher
         {
             try
             {
-                latest = await System.Threading.Tasks.Task.Run(delegate { return GameUpdater.FetchLatest(CancellationToken.None); });
+                latest = await Task.Run(delegate { return GameUpdater.FetchLatest(CancellationToken.None); });
                 if (refreshSetupSpace != null) refreshSetupSpace();
             }
             catch (Exception e) { Log("setup fetch " + e.Message); }
@@ -803,7 +802,7 @@ namespace NortaTor.Launcher
             long need = latest != null ? latest.totalBytes : 0;
             try
             {
-                string exe = await System.Threading.Tasks.Task.Run(delegate
+                string exe = await Task.Run(delegate
                 {
                     return Installer.Install(folder, desktop, need);
                 });
@@ -838,7 +837,7 @@ namespace NortaTor.Launcher
             UpdateStatus();
             try
             {
-                latest = await System.Threading.Tasks.Task.Run(delegate { return GameUpdater.FetchLatest(CancellationToken.None); });
+                latest = await Task.Run(delegate { return GameUpdater.FetchLatest(CancellationToken.None); });
                 offline = false;
                 Log("latest " + latest.build);
                 // selfUpdated is true for a launcher started with --updated, so such a run never
@@ -875,7 +874,7 @@ namespace NortaTor.Launcher
             {
                 Status("Обновляю лаунчер…", orange);
                 string exe = LauncherExe;
-                string staged = await System.Threading.Tasks.Task.Run(delegate
+                string staged = await Task.Run(delegate
                 {
                     return GameUpdater.DownloadLauncher(info, exe, CancellationToken.None);
                 });
@@ -913,7 +912,7 @@ namespace NortaTor.Launcher
         /// set, and other errors go to UpdateFailed. The finally block always clears the flag,
         /// hides the bar and disposes the token source.
         /// </summary>
-        async Task StartUpdate(System.Collections.Generic.ICollection<string> repair)
+        async Task StartUpdate(ICollection<string> repair)
         {
             if (updating || latest == null) return;
             if (verifying) { Notice("Дождись окончания проверки файлов."); return; }
@@ -947,12 +946,11 @@ namespace NortaTor.Launcher
             var target = latest;
             var local = manifest;
             var token = updateCancel.Token;
-            var ids = repair;
             try
             {
                 // Replaces the manifest only on success; after a pause or error the field keeps
                 // the previous manifest.
-                manifest = await System.Threading.Tasks.Task.Run(delegate { return updater.Run(target, local, ids, token); });
+                manifest = await Task.Run(delegate { return updater.Run(target, local, repair, token); });
                 damaged = false;
                 repairPaths = null;
                 Find<TextBlock>("BuildCaption").Text = "Сборка " + Tag(manifest.build);
@@ -962,12 +960,12 @@ namespace NortaTor.Launcher
             }
             catch (OperationCanceledException)
             {
-                Notice("Загрузка на паузе. Уже скачанное сохранится.", "Продолжить", delegate { StartUpdate(ids); });
+                Notice("Загрузка на паузе. Уже скачанное сохранится.", "Продолжить", delegate { StartUpdate(repair); });
                 Log("update paused");
             }
             catch (Exception e)
             {
-                UpdateFailed(e, ids);
+                UpdateFailed(e, repair);
                 Log("update error " + e);
             }
             finally
@@ -1073,7 +1071,7 @@ namespace NortaTor.Launcher
         /// InvalidOperationException is shown without a retry, and anything else gets a retry.
         /// Every retry reuses the same repair set.
         /// </summary>
-        void UpdateFailed(Exception e, System.Collections.Generic.ICollection<string> repair)
+        void UpdateFailed(Exception e, ICollection<string> repair)
         {
             Exception inner = e;
             while (inner.InnerException != null) inner = inner.InnerException;
@@ -1086,7 +1084,7 @@ namespace NortaTor.Launcher
             }
             else if (e.Message.StartsWith("Недостаточно места"))
                 Notice(e.Message + " Освободи место и продолжи, скачанное сохранится.", "Продолжить", retry);
-            else if (inner is System.Net.WebException)
+            else if (inner is WebException)
             {
                 offline = true;
                 Notice("Нет связи с сервером обновлений (" + Reason(e) + "). Скачанное сохранено, загрузка продолжится с того же места.", "Повторить", retry);
@@ -1286,7 +1284,7 @@ namespace NortaTor.Launcher
                 {
                     if (verifyBar != null) { verifyBar.Value = count; verifyText.Text = "Проверено " + count + " из " + manifest.files.Length + " файлов"; }
                 });
-                VerifyResult result = await System.Threading.Tasks.Task.Run(() =>
+                VerifyResult result = await Task.Run(() =>
                     GameFiles.Verify(GameRoot, manifest, verifyCancel.Token, (count, bytes, path) =>
                     {
                         // With 3000 files the bar moves about every 120 ms and gets one more
@@ -1377,7 +1375,7 @@ namespace NortaTor.Launcher
                 });
                 Log("game started pid=" + child.Id + " build=" + manifest.build);
                 Notice("Игра запускается в отдельном окне.");
-                await System.Threading.Tasks.Task.Delay(1800);
+                await Task.Delay(1800);
                 if (child.HasExited)
                 {
                     Notice("Игра закрылась при запуске (код " + child.ExitCode + "). Подробности в журнале.",
@@ -1498,7 +1496,7 @@ namespace NortaTor.Launcher
         /// give up at once. An abandoned mutex counts as acquired. Startup errors go to a file
         /// under the test profile, or to a message box otherwise.
         /// </summary>
-        [System.STAThread]
+        [STAThread]
         public static int Main(string[] args)
         {
             GameUpdater.ConfigureNetwork();
@@ -1563,8 +1561,7 @@ namespace NortaTor.Launcher
         /// </summary>
         void InitUi()
         {
-            foreach (var name in new[] { "BrandText" })
-                Find<TextBlock>(name).FontFamily = display;
+            Find<TextBlock>("BrandText").FontFamily = display;
             Bind("NavHome", delegate { Home(); });
             Bind("NavGraphics", delegate { Graphics(); });
             Bind("NavControls", delegate { Controls(); });
@@ -1735,7 +1732,7 @@ namespace NortaTor.Launcher
             onlineBusy = true;
             try
             {
-                NortaTor.Launcher.OnlineStats stats = await System.Threading.Tasks.Task.Run(delegate
+                NortaTor.Launcher.OnlineStats stats = await Task.Run(delegate
                 {
                     using (var web = new WebClient { Encoding = Encoding.UTF8 })
                         return new JavaScriptSerializer().Deserialize<NortaTor.Launcher.OnlineStats>(web.DownloadString(StatsUrl));
@@ -1784,7 +1781,7 @@ namespace NortaTor.Launcher
         /// be read. On a 1680×1050 screen, 1280×720, 1366×768, 1600×900, 1024×768 and 1280×960
         /// remain, with 1680×1050 inserted first.
         /// </summary>
-        static System.Collections.Generic.List<int[]> Resolutions()
+        static List<int[]> Resolutions()
         {
             int nativeW = 1920, nativeH = 1080;
             try
@@ -1794,7 +1791,7 @@ namespace NortaTor.Launcher
                 nativeH = bounds.Height;
             }
             catch (Exception) { }
-            var list = new System.Collections.Generic.List<int[]>();
+            var list = new List<int[]>();
             int[][] standard = { new[]{1280,720}, new[]{1366,768}, new[]{1600,900}, new[]{1920,1080}, new[]{2560,1440},
                 new[]{3840,2160}, new[]{1024,768}, new[]{1280,960}, new[]{1440,1080} };
             foreach (int[] size in standard)
@@ -2186,7 +2183,7 @@ namespace NortaTor.Launcher
         /// With motion off both the duration and the delay become zero, so the end value applies at
         /// once. A null from starts the animation at the current value.
         /// </summary>
-        static void Tween(System.Windows.Media.Animation.Animatable target, DependencyProperty property, double? from, double to, int ms, int delay = 0)
+        static void Tween(Animatable target, DependencyProperty property, double? from, double to, int ms, int delay = 0)
         {
             var anim = new DoubleAnimation
             {
@@ -2342,8 +2339,7 @@ namespace NortaTor.Launcher
             if (selected == null || !selected.IsLoaded) return;
 
             double target = selected.TranslatePoint(new Point(), host).X;
-            double x = position.X;
-            if (animate) Spring(position, TranslateTransform.XProperty, x, target, 350, 0);
+            if (animate) Spring(position, TranslateTransform.XProperty, position.X, target, 350, 0);
             else { position.BeginAnimation(TranslateTransform.XProperty, null); position.X = target; }
             double width = indicator.ActualWidth;
             indicator.BeginAnimation(FrameworkElement.WidthProperty, null);
@@ -2431,8 +2427,8 @@ namespace NortaTor.Launcher
             }
             if ((Keyboard.Modifiers & ModifierKeys.Control) != 0)
             {
-                int page = e.Key >= Key.D1 && e.Key <= Key.D5 ? (int)e.Key - (int)Key.D1
-                    : e.Key >= Key.NumPad1 && e.Key <= Key.NumPad5 ? (int)e.Key - (int)Key.NumPad1 : -1;
+                int page = e.Key >= Key.D1 && e.Key <= Key.D5 ? e.Key - Key.D1
+                    : e.Key >= Key.NumPad1 && e.Key <= Key.NumPad5 ? e.Key - Key.NumPad1 : -1;
                 if (page >= 0) { e.Handled = true; Navigate(NavNames[page]); }
                 return;
             }
@@ -2667,8 +2663,7 @@ namespace NortaTor.Launcher
                     FrameworkElement walk = lens.Face;
                     while (walk != rootElement && walk != null)
                     {
-                        var next = VisualTreeHelper.GetOffset(walk);
-                        offset += next;
+                        offset += VisualTreeHelper.GetOffset(walk);
                         walk = VisualTreeHelper.GetParent(walk) as FrameworkElement;
                     }
                     var rect = new Rect(offset, new Size(lens.Face.ActualWidth, lens.Face.ActualHeight));
