@@ -173,8 +173,7 @@ namespace NortaTor.Launcher
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "NortaTor.lnk") })
                 try { if (File.Exists(shortcut)) File.Delete(shortcut); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); } catch (Exception) { }
-            // The last name matches InstallTransaction.DirectoryName.
-            foreach (var directory in new[] { "Game", "Update", "Assets", ".nortator-update-v1" })
+            foreach (var directory in new[] { "Game", "Update", "Assets", InstallTransaction.DirectoryName })
             {
                 var path = Path.Combine(root, directory);
                 try { if (Directory.Exists(path)) Directory.Delete(path, true); }
@@ -182,7 +181,7 @@ namespace NortaTor.Launcher
             }
             // The launcher exe is not listed here because it is still running.
             foreach (var file in new[] { "game-manifest.json", Marker, "verification-result.json", "update-result.json",
-                "NortaTor Launcher.exe.old", "NortaTor Launcher.exe.new", "Как запустить.txt", "Проверки и открытые баги.md" })
+                ExeName + ".old", ExeName + ".new", "Как запустить.txt", "Проверки и открытые баги.md" })
                 try { var path = Path.Combine(root, file); if (File.Exists(path)) File.Delete(path); }
                 catch (IOException) { } catch (UnauthorizedAccessException) { }
             var self = Assembly.GetExecutingAssembly().Location;

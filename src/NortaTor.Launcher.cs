@@ -1464,7 +1464,7 @@ namespace NortaTor.Launcher
         static int Uninstall(bool quiet)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            if (!File.Exists(Path.Combine(folder, "launcher.install")))
+            if (!File.Exists(Path.Combine(folder, Installer.Marker)))
             {
                 MessageBox.Show("Эта копия NortaTor поставлена без установщика. Просто удали папку:\n" + folder, "NortaTor");
                 return 1;
