@@ -1546,7 +1546,6 @@ namespace NortaTor.Launcher
 
         // ---- Панель: навигация и статистика игроков -----------------------
 
-        sealed class OnlineStats { public int online, today, total; }
         /// <summary>
         /// Polled by RefreshOnline every 20 seconds; of the counters returned, only online is
         /// displayed.
@@ -1732,10 +1731,10 @@ namespace NortaTor.Launcher
             onlineBusy = true;
             try
             {
-                NortaTor.Launcher.OnlineStats stats = await Task.Run(delegate
+                OnlineStats stats = await Task.Run(delegate
                 {
                     using (var web = new WebClient { Encoding = Encoding.UTF8 })
-                        return new JavaScriptSerializer().Deserialize<NortaTor.Launcher.OnlineStats>(web.DownloadString(StatsUrl));
+                        return new JavaScriptSerializer().Deserialize<OnlineStats>(web.DownloadString(StatsUrl));
                 });
                 Find<Ellipse>("OnlineDot").Fill = green;
                 Find<TextBlock>("OnlineText").Text = Players(stats.online) + " онлайн";
