@@ -10,7 +10,6 @@
  * renaming.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;

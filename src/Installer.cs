@@ -7,13 +7,10 @@
  * deletes the running executable through a delayed cmd.exe.
  */
 using System;
-using System.CodeDom.Compiler;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using System.Windows;
 using Microsoft.Win32;
 
 namespace NortaTor.Launcher
