@@ -480,7 +480,7 @@ namespace NortaTor.Launcher {
                             src.Position = pos;
                             ReadExactly(src, buffer, length);
                             copied = string.Equals(BlockHash(buffer, length), f.chunks[i],
-                                                  StringComparison.OrdinalIgnoreCase);
+                                                   StringComparison.OrdinalIgnoreCase);
                         }
                         if (!copied) {
                             FetchRange(url, pos, length, buffer, token);
